@@ -1,0 +1,28 @@
+namespace Dravifen.Core.Sync;
+
+public sealed record SyncSettings
+{
+    public const string DefaultServerUrl = "https://sync.example";
+    public string ServerUrl { get; init; } = DefaultServerUrl;
+    public string Email { get; init; } = "";
+    public string DeviceName { get; init; } = Environment.MachineName;
+    public string ProtectedToken { get; init; } = "";
+    public string ProtectedDataKey { get; init; } = "";
+    public int IntervalMinutes { get; init; } = 5;
+    /// <summary>
+    /// Sign-in requires both the token and the data key; either one empty counts as signed out.
+    /// </summary>
+    public bool IsSignedIn => ProtectedToken.Length > 0 && ProtectedDataKey.Length > 0;
+}
+
+public sealed record RemoteItem(Guid Id, long Revision, bool Deleted, string Ciphertext);
+public sealed record HistoryVersion(Guid Id, long Revision, string Ciphertext, DateTimeOffset ReplacedAt, bool WasDeleted);
+/// <summary>
+/// Cursor is the position to resume from; More tells the caller another page is waiting.
+/// </summary>
+public sealed record PullPage(IReadOnlyList<RemoteItem> Items, long Cursor, bool More);
+
+/// <summary>
+/// A null BaseRevision marks a change with no known server revision to build on.
+/// </summary>
+public sealed record PushChange(Guid Id, long? BaseRevision, string Ciphertext, bool Deleted);
