@@ -140,3 +140,52 @@ public sealed record Snippet(
     LineBreakMode? LineBreaks = null)
 {
 }
+
+/// <summary>How an expansion follows the case of the abbreviation typed.</summary>
+public enum CaseMode
+{
+    /// <summary>A capitalised or all-caps abbreviation capitalises the expansion the same way.</summary>
+    Adapt,
+
+    /// <summary>Only the abbreviation exactly as written triggers; the expansion is typed as is.</summary>
+    Exact,
+
+    /// <summary>Any case triggers; the expansion is typed as is.</summary>
+    Ignore,
+
+    /// <summary>Any case triggers, and the expansion takes the case of what was typed.</summary>
+    Match,
+}
+
+/// <summary>When an abbreviation fires.</summary>
+[Flags]
+public enum TriggerFlags
+{
+    /// <summary>Follow <see cref="Settings.DefaultTrigger"/>.</summary>
+    Default = 0,
+
+    /// <summary>Fires as soon as the last character is typed, without waiting for a delimiter.</summary>
+    Instant = 1,
+
+    /// <summary>Fires only when the abbreviation starts a word.</summary>
+    WordStart = 2,
+
+    /// <summary>Fires when a delimiter is typed after the abbreviation.</summary>
+    AfterDelimiter = 4,
+
+    /// <summary>A whole word: it starts a word and a delimiter ends it.</summary>
+    Delimited = WordStart | AfterDelimiter,
+}
+
+/// <summary>The line terminator an expansion's line breaks are typed as.</summary>
+public enum LineBreakMode
+{
+    /// <summary>Carriage return and line feed.</summary>
+    CrLf,
+
+    /// <summary>Line feed alone.</summary>
+    Lf,
+
+    /// <summary>Carriage return alone.</summary>
+    Cr,
+}

@@ -201,9 +201,10 @@ public static partial class MacroParser
 
         foreach (Match part in parts)
         {
-            // A very long digit run can make int.Parse throw here, because the pattern does not
-            // limit its length.
-            var n = int.Parse(part.Groups["n"].Value, CultureInfo.InvariantCulture);
+            // The pattern does not limit the digit run, so one too long for an int is not a delay,
+            // and a sum already past the limit stops before it can outgrow a TimeSpan.
+            if (!int.TryParse(part.Groups["n"].Value, CultureInfo.InvariantCulture, out var n)
+                || delay > TimeSpan.FromMinutes(1)) return false;
             delay += part.Groups["u"].Value.ToLowerInvariant() switch
             {
                 "ms" => TimeSpan.FromMilliseconds(n),

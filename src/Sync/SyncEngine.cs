@@ -54,6 +54,9 @@ public sealed class SyncEngine
     {
         _snippets = snippets.ToList();
         _vault = vault;
+        // The counts are this run's alone, even when the engine runs again for the same device.
+        _downloaded = _copies = _unreadable = 0;
+        _vaultReplaced = _vaultConflict = false;
         // The state's dictionary is copied, so the caller's previous SyncState is left unchanged
         // while this run is in progress.
         _entries = new Dictionary<Guid, SyncedEntry>(state.Items);

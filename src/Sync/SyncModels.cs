@@ -26,3 +26,21 @@ public sealed record PullPage(IReadOnlyList<RemoteItem> Items, long Cursor, bool
 /// A null BaseRevision marks a change with no known server revision to build on.
 /// </summary>
 public sealed record PushChange(Guid Id, long? BaseRevision, string Ciphertext, bool Deleted);
+
+/// <summary>
+/// The server's answer to one change. An accepted delete carries no Revision; a rejected change
+/// carries the server's Current version where it holds one.
+/// </summary>
+public sealed record PushResult(Guid Id, bool Accepted, long? Revision, RemoteItem? Current);
+
+/// <summary>
+/// The account service's item store, as sync reaches it.
+/// </summary>
+public interface ISyncTransport
+{
+    /// <summary>The items changed after <paramref name="cursor"/>, oldest first, one page at a time.</summary>
+    Task<PullPage> PullAsync(long cursor, CancellationToken cancellationToken);
+
+    /// <summary>Sends changes; each is accepted only if it builds on the item's current revision.</summary>
+    Task<IReadOnlyList<PushResult>> PushAsync(IReadOnlyList<PushChange> changes, CancellationToken cancellationToken);
+}

@@ -59,11 +59,11 @@ public static class BvyParser
 
     private static Snippet ReadAbbreviation(XElement element, string folder) =>
         new(
-            Triggers: ((string?)element.Attribute("a") ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries),
+            Abbreviations: ((string?)element.Attribute("a") ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries),
             Expansion: (string?)element.Attribute("e") ?? "",
             Description: (string?)element.Attribute("d") ?? "",
             Case: (CaseMode)ReadInt(element, "c"),
-            Flags: (TriggerFlags)ReadInt(element, "t"),
+            Trigger: (TriggerFlags)ReadInt(element, "t"),
             Folder: folder,
             Created: ParseDate((string?)element.Attribute("x")),
             Modified: ParseDate((string?)element.Attribute("y")),
