@@ -28,9 +28,9 @@ public sealed class DataStore(string directory)
     /// <summary>Remove the account header, if there is one.</summary>
     public void DeleteVault() => File.Delete(VaultPath);
 
-    private static void Write<T>(string path, T value)
+    private void Write<T>(string path, T value)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        Directory.CreateDirectory(directory);
         File.WriteAllText(path, JsonSerializer.Serialize(value, Options));
     }
 }
