@@ -143,6 +143,7 @@ public static partial class CsvImporter
                     else
                     {
                         result.Append(MacroConversion.FromStrftime(match.Value, out bool fit));
+                        complete &= fit;
                     }
                     break;
             }

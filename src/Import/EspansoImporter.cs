@@ -91,7 +91,7 @@ public static partial class EspansoImporter
                 match.Label ?? "",
                 folder,
                 match.Word == true ? TriggerFlags.Delimited : TriggerFlags.Instant,
-                match.PropagateCase == true ? CaseMode.Exact : CaseMode.Ignore));
+                match.PropagateCase == true ? CaseMode.Adapt : CaseMode.Exact));
         }
 
         return new ImportedLibrary(snippets, skipped, adjusted);

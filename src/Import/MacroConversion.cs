@@ -31,9 +31,9 @@ public static class MacroConversion
             {
                 if (Strftime.TryGetValue(format[i + 1], out var macro))
                 {
-                    result.Append(macro);
+                    result.Append(macro == "%" && i + 2 < format.Length && format[i + 2] == '(' ? "%%" : macro);
                     // Skips the specifier letter so it is not copied after its macro; "%%" becomes
-                    // a single "%".
+                    // a single "%", kept doubled before "(" so it is not read as a macro opener.
                     i++;
                     continue;
                 }

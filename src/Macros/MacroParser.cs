@@ -185,11 +185,11 @@ public static partial class MacroParser
         delay = TimeSpan.Zero;
         if (argument.Length == 0) return false;
 
-        // A bare number counts as milliseconds; a negative one is rejected.
+        // A bare number counts as milliseconds; a negative one or one past a minute is rejected.
         if (int.TryParse(argument, out var ms))
         {
             delay = TimeSpan.FromMilliseconds(ms);
-            return ms >= 0;
+            return ms >= 0 && delay <= TimeSpan.FromMinutes(1);
         }
 
         // Spaces are removed first, so "1 s 500 ms" reads as "1s500ms" and gives 1.5 s.

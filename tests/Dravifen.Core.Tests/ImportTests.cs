@@ -100,7 +100,7 @@ public class ImportTests
                 vars:
                   - name: now
                     type: date
-                    params: {format: "%Y-%m"}
+                    params: {format: "%Y-%m %%(x"}
                   - name: out
                     type: shell
                     params: {cmd: "echo hi"}
@@ -113,10 +113,10 @@ public class ImportTests
 
         Assert.Equal((1, 1), (library.Skipped, library.Adjusted));
         var (sig, ab, extra) = (library.Snippets[0], library.Snippets[1], library.Snippets[2]);
-        Assert.Equal(("Hi %(clipboard) %(cursor) %%(", "Signature", "Espanso/base", TriggerFlags.Instant, CaseMode.Ignore),
+        Assert.Equal(("Hi %(clipboard) %(cursor) %%(", "Signature", "Espanso/base", TriggerFlags.Instant, CaseMode.Exact),
             (sig.Expansion, sig.Description, sig.Folder, sig.Trigger, sig.Case));
         Assert.Equal([":a", ":b"], ab.Abbreviations);
-        Assert.Equal(("%(Year)-%(Month) {{out}}", TriggerFlags.Delimited, CaseMode.Exact), (ab.Expansion, ab.Trigger, ab.Case));
+        Assert.Equal(("%(Year)-%(Month) %%(x {{out}}", TriggerFlags.Delimited, CaseMode.Adapt), (ab.Expansion, ab.Trigger, ab.Case));
         Assert.Equal(("**e**", "Espanso/Sub/extra"), (extra.Expansion, extra.Folder));
     }
 }

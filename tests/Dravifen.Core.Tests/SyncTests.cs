@@ -69,6 +69,15 @@ public class SyncTests
         Assert.DoesNotContain(second.Snippets, s => s.Id == ty.Id);
         Assert.Equal(0, (await first.SyncAsync()).Downloaded);
 
+        // Both change the account header: the second is told, keeps its own and pushes it on its next run.
+        first.Vault = first.Vault! with { Iterations = 2000 };
+        await first.SyncAsync();
+        second.Vault = second.Vault! with { Iterations = 3000 };
+        Assert.True((await second.SyncAsync()).VaultConflict);
+        Assert.Equal(3000, second.Vault!.Iterations);
+        var kept = await second.SyncAsync();
+        Assert.Equal((false, 1), (kept.VaultConflict, kept.Uploaded));
+
         // Another account key opens nothing: every live item, the header included, is unreadable.
         var stranger = await new Device(server, AccountCrypto.ItemKey(RandomNumberGenerator.GetBytes(32))).SyncAsync();
         Assert.Equal((0, 4), (stranger.Snippets.Count, stranger.Unreadable));
