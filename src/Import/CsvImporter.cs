@@ -47,9 +47,9 @@ public static partial class CsvImporter
         foreach (List<string> row in table.Skip(hasHeader ? 1 : 0))
         {
             // An index of -1 or a short row yields "", so trimming never sees null.
-            string? Get(int index) => index >= 0 && index < row.Count ? row[index] : "";
+            string Get(int index) => index >= 0 && index < row.Count ? row[index] : "";
 
-            string name = Get(abbrev)!.Trim();
+            string name = Get(abbrev).Trim();
             // A row with no text column at all is left out. A row that is wholly empty, such as a
             // blank line, is dropped without being counted as skipped.
             if (name.Length == 0 || row.Count <= text)
@@ -62,7 +62,7 @@ public static partial class CsvImporter
             bool complete;
             if (textExpanderCodes)
             {
-                (expansion, complete) = FromTextExpander(Get(text)!);
+                (expansion, complete) = FromTextExpander(Get(text));
             }
             else
             {
@@ -72,11 +72,11 @@ public static partial class CsvImporter
             if (!complete) adjusted++;
 
             // Slashes are trimmed from the subfolder name, so "/Work/" nests as folder + "/Work".
-            string folderName = Get(folderIndex)!.Trim().Trim('/');
+            string folderName = Get(folderIndex).Trim().Trim('/');
             snippets.Add(ImportDefaults.Snippet(
                 new[] {name},
                 expansion,
-                Get(description)!.Trim(),
+                Get(description).Trim(),
                 folderName.Length > 0 ? folder + "/" + folderName : folder,
                 trigger));
         }
@@ -120,8 +120,7 @@ public static partial class CsvImporter
                     break;
                 case "%%":
                     // A literal % followed by "(" stays doubled, so it is not read as the start of
-                    // a macro. Example: "%%(x" becomes "%%(x" and "%%5" becomes "5%"... more
-                    // precisely "%%5" becomes "%5".
+                    // a macro. Example: "%%(x" stays "%%(x" and "%%5" becomes "%5".
                     result.Append(last < text.Length && text[last] == '(' ? "%%" : "%");
                     break;
                 default:
