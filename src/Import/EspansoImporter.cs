@@ -35,10 +35,10 @@ public static partial class EspansoImporter
             // folder "Espanso/sub/base".
             string folder = "Espanso/" + Path.ChangeExtension(Path.GetRelativePath(root, file), null)
                 .Replace('\\', '/');
-            (IReadOnlyList<Snippet> snippet, int s, int adjusted1) = Parse(File.ReadAllText(file), folder);
-            snippets.AddRange(snippet);
-            skipped += s;
-            adjusted += adjusted1;
+            (IReadOnlyList<Snippet> fileSnippets, int fileSkipped, int fileAdjusted) = Parse(File.ReadAllText(file), folder);
+            snippets.AddRange(fileSnippets);
+            skipped += fileSkipped;
+            adjusted += fileAdjusted;
         }
 
         return new ImportedLibrary(snippets, skipped, adjusted);
