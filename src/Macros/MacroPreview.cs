@@ -45,9 +45,9 @@ public static class MacroPreview
 
         // Steps with no preview form turn into empty text fragments, so the parts follow the plan
         // steps one for one.
-        var parts = plan.Steps.Select(step => (PreviewPart)(step switch
+        var parts = plan.Steps.Select(step => step switch
         {
-            TypeText text1 => new PreviewPart("text", text1.Text),
+            TypeText typed => new PreviewPart("text", typed.Text),
             PressKeys press => new PreviewPart("key", (press.Action switch
             {
                 KeyAction.Down => "hold ",
@@ -57,7 +57,7 @@ public static class MacroPreview
             Wait wait => new PreviewPart("wait", $"wait {wait.Duration.TotalMilliseconds:0} ms"),
             LaunchTarget launch => new PreviewPart("launch", "open " + launch.Target),
             _ => new PreviewPart("text", ""),
-        })).ToList();
+        }).ToList();
 
         return new MacroPreviewResult(
             MacroParser.HasMacros(text),
