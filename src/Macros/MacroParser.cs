@@ -179,6 +179,9 @@ public static partial class MacroParser
         return false;
     }
 
+    /// <summary>The longest pause a delay macro may ask for.</summary>
+    private static readonly TimeSpan MaxDelay = TimeSpan.FromMinutes(1);
+
     /// <summary>Milliseconds, or any of ms/s/m adding together, capped at a minute.</summary>
     private static bool TryParseDelay(string argument, out TimeSpan delay)
     {
@@ -189,7 +192,7 @@ public static partial class MacroParser
         if (int.TryParse(argument, out var ms))
         {
             delay = TimeSpan.FromMilliseconds(ms);
-            return ms >= 0 && delay <= TimeSpan.FromMinutes(1);
+            return ms >= 0 && delay <= MaxDelay;
         }
 
         // Spaces are removed first, so "1 s 500 ms" reads as "1s500ms" and gives 1.5 s.
@@ -204,7 +207,7 @@ public static partial class MacroParser
             // The pattern does not limit the digit run, so one too long for an int is not a delay,
             // and a sum already past the limit stops before it can outgrow a TimeSpan.
             if (!int.TryParse(part.Groups["n"].Value, CultureInfo.InvariantCulture, out var n)
-                || delay > TimeSpan.FromMinutes(1)) return false;
+                || delay > MaxDelay) return false;
             delay += part.Groups["u"].Value.ToLowerInvariant() switch
             {
                 "ms" => TimeSpan.FromMilliseconds(n),
@@ -213,7 +216,7 @@ public static partial class MacroParser
             };
         }
         // The limit includes a whole minute: "1m" passes, "1m1ms" fails.
-        return delay <= TimeSpan.FromMinutes(1);
+        return delay <= MaxDelay;
     }
 
     /// <summary>Launching has to read like shell text: a quoted target ends at its own closing quote.</summary>
